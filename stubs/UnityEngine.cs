@@ -409,14 +409,22 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            foreach (var behaviour in Running().OfType<MonoBehaviour>().Where(b => !b.started))
-            {
-                behaviour.started = true;
-                Send(behaviour, "Start");
-            }
+            foreach (var behaviour in Running().OfType<MonoBehaviour>()) StartOnce(behaviour);
+            // One added while the others started is started before its first LateUpdate.
             foreach (var behaviour in Running().OfType<MonoBehaviour>())
-                if (behaviour.started && behaviour != null) Send(behaviour, "LateUpdate");
+            {
+                if (behaviour == null) continue;
+                StartOnce(behaviour);
+                Send(behaviour, "LateUpdate");
+            }
             foreach (var source in Running().OfType<AudioSource>()) source.Advance(deltaTime);
+        }
+
+        private static void StartOnce(MonoBehaviour behaviour)
+        {
+            if (behaviour.started) return;
+            behaviour.started = true;
+            Send(behaviour, "Start");
         }
 
         /// <summary>
