@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
@@ -81,6 +82,12 @@ namespace DrakeMayeGhostGirl.Tests
             for (int i = 0; i < count; i++) Engine.Frame(FrameSeconds);
         }
 
+        internal static AudioSource Music(DressGirlAI girl) =>
+            girl.GetComponentsInChildren<AudioSource>(true).Single(s => s.gameObject.name == "DrakeMayeShowUpMusic");
+
+        /// <summary>
+        /// Her body shows on layer 0; the game hides her on layer 23.
+        /// </summary>
         internal static void Show(DressGirlAI girl, bool showing) => girl.skinnedMeshRenderers[0].gameObject.layer = showing ? 0 : 23;
     }
 }
