@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DrakeMayeGhostGirl;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Audio;
