@@ -30,7 +30,7 @@ namespace DrakeMayeGhostGirl
 
             // true fills the HDRP/Unlit slots. A copied material of hers gets the Lit-style slots
             // instead.
-            bool litMode = glow;   // true = fill the HDRP/Unlit slots; cleared when reusing her own material
+            bool unlitMode = glow;
             Shader shader = Shader.Find(glow ? "HDRP/Unlit" : "HDRP/Lit");
             Material mat;
 
@@ -43,7 +43,7 @@ namespace DrakeMayeGhostGirl
                 Plugin.Log.LogWarning("HDRP shader not found; reusing the Ghost Girl's material.");
                 // Copied so her shared material is not modified.
                 mat = new Material(reference.sharedMaterial);
-                litMode = false;
+                unlitMode = false;
             }
             else
             {
@@ -52,7 +52,7 @@ namespace DrakeMayeGhostGirl
 
             mat.name = "DrakeMayeCutoutMat";
 
-            if (litMode)
+            if (unlitMode)
             {
                 SetTex(mat, "_UnlitColorMap", tex);     // HDRP/Unlit main texture
                 SetColor(mat, "_UnlitColor", Color.white);
