@@ -85,9 +85,17 @@ namespace DrakeMayeGhostGirl.Example
         internal static MeshRenderer FindCutoutQuad(DressGirlAI girl) =>
             girl.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r.gameObject.name == "DrakeMayeCutout");
 
+        /// <summary>
+        /// Runs frames as the engine would, each FrameSeconds long.
+        /// </summary>
+        internal static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Engine.Frame(FrameSeconds);
+        }
+
         private static void Step(string what, DressGirlAI girl, int frames)
         {
-            for (int i = 0; i < frames; i++) Engine.Frame(FrameSeconds);
+            Frames(frames);
             Console.WriteLine($"-- {what} ({frames * FrameSeconds:F2}s)");
             var cutout = girl.GetComponent<DrakeCutout>();
             var quad = FindCutoutQuad(girl);

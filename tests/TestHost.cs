@@ -17,8 +17,6 @@ namespace DrakeMayeGhostGirl.Tests
     /// </summary>
     internal static class TestHost
     {
-        internal const float FrameSeconds = 0.05f;
-
         /// <summary>
         /// A 4x2 PNG: a picture twice as wide as it is tall.
         /// </summary>
@@ -75,11 +73,6 @@ namespace DrakeMayeGhostGirl.Tests
             prefab?.Invoke(girl);
             Frames(1);
             return girl;
-        }
-
-        internal static void Frames(int count)
-        {
-            for (int i = 0; i < count; i++) Engine.Frame(FrameSeconds);
         }
 
         internal static AudioSource Music(DressGirlAI girl) =>
